@@ -27,11 +27,9 @@ namespace CdnServer
         public static void Main(string[] args)
         {
             int port = args.Length > 1 ? int.Parse(args[1]) : 8080;
-            using (new CdnServer(args[0], port))
-            {
-                Console.WriteLine("Serving " + args[0] + " on port " + port);
-                Thread.Sleep(Timeout.Infinite);
-            }
+            new CdnServer(args[0], port);
+            Console.WriteLine("Serving " + args[0] + " on port " + port);
+            Thread.Sleep(Timeout.Infinite);
         }
 
         private void Serve()
