@@ -177,6 +177,12 @@ namespace evdaVik
             Client.DownloadProgressChanged += client_DownloadProgressChanged;
             Client.DownloadFileCompleted += (sender, e) =>
             {
+                if (e.Error != null || e.Cancelled)
+                {
+                    InstallMessage = "Download failed";
+                    return;
+                }
+
                 if (Directory.Exists("temp"))
                 {
                     Directory.Delete("temp", true);

@@ -98,6 +98,15 @@ namespace evdaVik.Tests
             var vm = Serve();
             vm.SelectedItem = vm.LeftHandMenus[0];
 
+            // A download that fails says so and leaves Install offered.
+            string zip = Path.Combine(catalogue, "eee", "release", "eee_10.zip");
+            File.Move(zip, zip + ".away");
+            vm.Install();
+            WaitFor(() => vm.InstallMessage == "Download failed");
+            Assert.True(vm.ShowInstallMessage);
+            Assert.True(vm.OfferInstall);
+            File.Move(zip + ".away", zip);
+
             Install(vm);
 
             Assert.Equal("eee 10", File.ReadAllText(Path.Combine(InstallFolder, "selbevex3.0.exe")));
