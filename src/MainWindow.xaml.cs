@@ -177,6 +177,7 @@ namespace evdaVik
             Client.DownloadProgressChanged += client_DownloadProgressChanged;
             Client.DownloadFileCompleted += (sender, e) =>
             {
+                Client.Dispose();
                 if (e.Error != null || e.Cancelled)
                 {
                     InstallMessage = "Download failed";
