@@ -357,11 +357,11 @@ namespace evdaVik
             };
 
             List<Version> verList = new List<Version>();
-            foreach (string year in new string[] { "eee", "emp" })
+            foreach (string product in new string[] { "eee", "emp" })
             {
-                foreach (string month in new string[] { "alpha", "beta", "release" })
+                foreach (string branch in new string[] { "alpha", "beta", "release" })
                 {
-                    verList.AddRange(GetVersions(year + "/" + month + "/"));
+                    verList.AddRange(GetVersions(product + "/" + branch + "/"));
                 }
             }
             Versions = new ObservableCollection<Version>(verList);
