@@ -367,11 +367,11 @@ namespace evdaVik
             Versions = new ObservableCollection<Version>(verList);
         }
 
-        public List<Version> GetVersions(string url)
+        public List<Version> GetVersions(string folder)
         {
             List<Version> versions = new List<Version>();
 
-            string reqString = "http://api.launcher-products.example/Cloud/Cloud/GetDirectory?folder=" + url.Replace("/", "%2F");
+            string reqString = "http://api.launcher-products.example/Cloud/Cloud/GetDirectory?folder=" + folder.Replace("/", "%2F");
             string responseBody;
             using (WebClient w = new WebClient())
             {
@@ -385,17 +385,17 @@ namespace evdaVik
                     return new List<Version>();
                 }
 
-                var os = JsonConvert.DeserializeObject<List<CDNFileDetails>>(responseBody);
-                foreach (var o in os)
+                var files = JsonConvert.DeserializeObject<List<CDNFileDetails>>(responseBody);
+                foreach (var file in files)
                 {
                     versions.Add(new Version
                     {
-                        Url = "http://fastcdn.launcher-products.example" + o.FullPath,
-                        VersionNumber = int.Parse(o.Name.Split('_')[1].Split('.').First()),
-                        App = o.Name.Split('_').First(),
-                        Branch = o.FullPath.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries)[1],
-                        Released = o.DateModified,
-                        Size = o.Size.ToString()
+                        Url = "http://fastcdn.launcher-products.example" + file.FullPath,
+                        VersionNumber = int.Parse(file.Name.Split('_')[1].Split('.').First()),
+                        App = file.Name.Split('_').First(),
+                        Branch = file.FullPath.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries)[1],
+                        Released = file.DateModified,
+                        Size = file.Size.ToString()
                     });
                 }
             }
