@@ -173,11 +173,11 @@ namespace evdaVik
 
             string zipPath = fullPath + "\\" + productSelected + "_" + this.VersionAvailable + ".zip";
 
-            WebClient Client = new WebClient();
-            Client.DownloadProgressChanged += client_DownloadProgressChanged;
-            Client.DownloadFileCompleted += (sender, e) =>
+            WebClient client = new WebClient();
+            client.DownloadProgressChanged += client_DownloadProgressChanged;
+            client.DownloadFileCompleted += (sender, e) =>
             {
-                Client.Dispose();
+                client.Dispose();
                 if (e.Error != null || e.Cancelled)
                 {
                     InstallMessage = "Download failed";
@@ -211,7 +211,7 @@ namespace evdaVik
             };
             url = url.Replace("oldcdn", "fastcdn");
             url = url.Replace("http://cdn", "http://fastcdn");
-            Client.DownloadFileAsync(new Uri(url), zipPath);
+            client.DownloadFileAsync(new Uri(url), zipPath);
         }
 
         private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
