@@ -202,7 +202,7 @@ namespace evdaVik
                 }
                 catch { }
 
-                File.WriteAllText(fullPath + "\\version.txt", this.VersionAvailable.ToString());
+                File.WriteAllText(fullPath + "\\version.txt", this.VersionAvailable);
                 File.WriteAllText(fullPath + "\\packs.txt", Directory.GetCurrentDirectory() + "\\packs");
 
                 UpdateVersions();
@@ -216,8 +216,8 @@ namespace evdaVik
 
         private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            double bytesIn = double.Parse(e.BytesReceived.ToString());
-            double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+            double bytesIn = e.BytesReceived;
+            double totalBytes = e.TotalBytesToReceive;
             double percentage = bytesIn / totalBytes * 100;
             InstallAmount = (int)percentage;
         }
@@ -240,7 +240,6 @@ namespace evdaVik
         public void UpdateVersions()
         {
             var latestV = Versions
-                .ToList()
                 .Where(x => x.App == productSelected && x.Branch == SelectedBranch.ToLower())
                 .OrderByDescending(p => p.VersionNumber)
                 .FirstOrDefault();
@@ -258,8 +257,7 @@ namespace evdaVik
 
             try
             {
-                string t = File.ReadAllText("installs\\" + productSelected + "\\" + SelectedBranch + "\\version.txt");
-                localVersion = t;
+                localVersion = File.ReadAllText("installs\\" + productSelected + "\\" + SelectedBranch + "\\version.txt");
                 OfferUpdate = true;
                 OfferInstall = false;
             }
